@@ -17,7 +17,7 @@ namespace NageguSetup
 {
     class SetupForm : Form
     {
-        const string BaseUrl = "https://files.example";
+        readonly string BaseUrl = Environment.GetEnvironmentVariable("NAGEGU_BASE_URL") ?? "https://files.example";
         const string UserAgent = "NageguSetup/1.5";
 
         bool updaterMode;                 // 桌面的「那個谷更新器」
