@@ -43,7 +43,17 @@ namespace NageguSetup.Tests
 
         public T Get<T>(string name)
         {
-            return (T)form.Invoke(new Func<object>(() => form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)));
+            return (T)form.Invoke(new Func<object>(() => Field(name).GetValue(form)));
+        }
+
+        public void Set(string name, object value)
+        {
+            On(() => Field(name).SetValue(form, value));
+        }
+
+        FieldInfo Field(string name)
+        {
+            return form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
         }
 
         public void On(Action a)
