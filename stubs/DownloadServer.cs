@@ -2,6 +2,7 @@
 // 從一個遊戲檔案資料夾做出檔案清單，在 127.0.0.1 上提供安裝程式／更新器要的東西：
 //   GET /manifest.json?t=...   檔案清單（version、versionName、note、setup、removed、files）
 //   GET /b/<sha256>            一段檔案（或更新器本身）的位元組，支援 Range: bytes=a-b 與 bytes=a-（206）
+// 加 --pak 時改成寫出離線安裝包「那個谷安裝包.pak」。
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,11 +18,12 @@ namespace NageguStandIn
     public class DownloadServer : IDisposable
     {
         const string Usage = "用法：mono DownloadServer.exe <遊戲檔案資料夾> --version 版本 [--name 版本名稱] [--note 說明]\n" +
-            "  [--removed 舊檔案路徑]... [--setup 更新器.exe] [--chunk 每段位元組，預設 1048576] [--port 埠，預設 8080]";
+            "  [--removed 舊檔案路徑]... [--setup 更新器.exe] [--chunk 每段位元組，預設 1048576] [--port 埠，預設 8080 | --pak 輸出.pak]";
 
         public readonly Dictionary<string, object> Manifest = new Dictionary<string, object>();
         // sha256 → (檔案, 起點, 長度)
         readonly Dictionary<string, Tuple<string, long, long>> blobs = new Dictionary<string, Tuple<string, long, long>>();
+        readonly List<string> order = new List<string>();   // 清單裡檔案的順序
         HttpListener http;
 
         public DownloadServer(string dir, long chunk, string version, string name, string note, List<string> removed, string setup)
@@ -52,6 +54,7 @@ namespace NageguStandIn
                 }
                 files.Add(new Dictionary<string, object> {
                     { "p", f.Substring(root.Length + 1).Replace('\\', '/') }, { "size", size }, { "sha256", Hash(f, 0, size) }, { "chunks", chunks } });
+                order.Add(f);
             }
             Manifest["files"] = files;
         }
@@ -71,6 +74,20 @@ namespace NageguStandIn
                 }
                 sha.TransformFinalBlock(buf, 0, 0);
                 return string.Concat(sha.Hash.Select(b => b.ToString("x2")));
+            }
+        }
+
+        // 離線安裝包：8 位元組 "NGPAK1"、Int64 清單長度、清單 JSON（UTF-8）、再照清單順序接上每個檔案
+        public void WritePak(string path)
+        {
+            byte[] json = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(Manifest));
+            using (BinaryWriter w = new BinaryWriter(new FileStream(path, FileMode.Create)))
+            {
+                w.Write(Encoding.ASCII.GetBytes("NGPAK1\0\0"));
+                w.Write((long)json.Length);
+                w.Write(json);
+                foreach (string f in order)
+                    using (FileStream s = File.OpenRead(f)) s.CopyTo(w.BaseStream);
             }
         }
 
@@ -143,7 +160,7 @@ namespace NageguStandIn
 
         static int Main(string[] args)
         {
-            string version = null, name = null, note = null, setup = null;
+            string version = null, name = null, note = null, setup = null, pak = null;
             long chunk = 1024 * 1024;
             int port = 8080;
             List<string> removed = new List<string>();
@@ -159,11 +176,18 @@ namespace NageguStandIn
                     case "--setup": setup = v; break;
                     case "--chunk": chunk = long.Parse(v); break;
                     case "--port": port = int.Parse(v); break;
+                    case "--pak": pak = v; break;
                     default: version = null; i = args.Length; break;
                 }
             }
             if (args.Length % 2 == 0 || version == null || !Directory.Exists(args[0])) { Console.WriteLine(Usage); return 1; }
             DownloadServer s = new DownloadServer(args[0], chunk, version, name, note, removed, setup);
+            if (pak != null)
+            {
+                s.WritePak(pak);
+                Console.WriteLine("已寫出安裝包：" + pak);
+                return 0;
+            }
             s.Start(port);
             Console.WriteLine("下載伺服器替身：http://127.0.0.1:" + port + "/（Ctrl+C 結束）");
             Thread.Sleep(Timeout.Infinite);

@@ -36,7 +36,7 @@ namespace NageguSetup
             Application.SetCompatibleTextRenderingDefault(false);
             string dir = Path.GetDirectoryName(selfPath);
             bool hasVersion = File.Exists(Path.Combine(dir, VersionFile));
-            Application.Run(new SetupForm(hasVersion, dir, null));
+            Application.Run(new SetupForm(hasVersion, dir, File.Exists(Path.Combine(dir, PakName)) ? Path.Combine(dir, PakName) : null));
         }
         public static Image LoadImage(string name)
         {
