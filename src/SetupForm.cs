@@ -256,7 +256,7 @@ namespace NageguSetup
         {
             try
             {
-                string[] t = File.ReadAllLines(Path.Combine(txtPath.Text, "那個谷版本.txt"));
+                string[] t = File.ReadAllLines(Path.Combine(txtPath.Text, Program.VersionFile));
                 localName = t.Length > 0 ? t[0].Trim() : "";
             }
             catch { localName = ""; }
@@ -388,7 +388,7 @@ namespace NageguSetup
                 if (failure != null) throw failure;
 
                 DeleteRemoved(dir);
-                File.WriteAllText(Path.Combine(dir, "那個谷版本.txt"), (latestName == "" ? manifestVersion : latestName) + "\r\n" + manifestVersion + "\r\n");
+                File.WriteAllText(Path.Combine(dir, Program.VersionFile), (latestName == "" ? manifestVersion : latestName) + "\r\n" + manifestVersion + "\r\n");
                 SaveRecord(dir);
                 if (!updaterMode) BecomeUpdater(dir);
                 finishedOk = true;
@@ -508,9 +508,9 @@ namespace NageguSetup
             foreach (string p in removed)
             {
                 string name = Path.GetFileName(p);
-                if (!keep.Contains(p) && !string.Equals(name, "那個谷更新器.exe", StringComparison.OrdinalIgnoreCase)
-                    && !string.Equals(name, "那個谷版本.txt", StringComparison.OrdinalIgnoreCase)
-                    && !string.Equals(name, "那個谷檔案紀錄.json", StringComparison.OrdinalIgnoreCase)
+                if (!keep.Contains(p) && !string.Equals(name, Program.UpdaterName, StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals(name, Program.VersionFile, StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals(name, Program.RecordFile, StringComparison.OrdinalIgnoreCase)
                     && File.Exists(Path.Combine(dir, p.Replace('/', '\\')))) toDelete.Add(p);
             }
             SaveRecord(dir);
@@ -532,7 +532,7 @@ namespace NageguSetup
             record = new Dictionary<string, object>();
             try
             {
-                string p = Path.Combine(dir, "那個谷檔案紀錄.json");
+                string p = Path.Combine(dir, Program.RecordFile);
                 if (File.Exists(p))
                 {
                     object o = new JavaScriptSerializer().DeserializeObject(File.ReadAllText(p));
@@ -560,7 +560,7 @@ namespace NageguSetup
         {
             try
             {
-                string p = Path.Combine(dir, "那個谷檔案紀錄.json");
+                string p = Path.Combine(dir, Program.RecordFile);
                 if (File.Exists(p)) File.SetAttributes(p, FileAttributes.Normal);
                 File.WriteAllText(p, new JavaScriptSerializer().Serialize(record));
                 File.SetAttributes(p, FileAttributes.Hidden);
@@ -573,7 +573,7 @@ namespace NageguSetup
         void BecomeUpdater(string dir)
         {
             string me = Application.ExecutablePath;
-            string target = Path.Combine(dir, "那個谷更新器.exe");
+            string target = Path.Combine(dir, Program.UpdaterName);
             if (pakPath != null)
             {
                 try
@@ -741,7 +741,7 @@ namespace NageguSetup
 
         void LaunchGame()
         {
-            string exe = Path.Combine(txtPath.Text, "那個谷登入器.exe");
+            string exe = Path.Combine(txtPath.Text, Program.LauncherName);
             try
             {
                 if (File.Exists(exe)) Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = txtPath.Text });
